@@ -7,6 +7,7 @@ using System.Xml.Serialization;
 using LZ4Sharp;
 using SlimDX;
 using VoxelLib;
+using Vector3 = SlimDX.Vector3;
 
 namespace TorneTro {
     public class Octree {
