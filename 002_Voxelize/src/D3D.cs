@@ -118,6 +118,7 @@ namespace Voxelize
             var rowPitch = size * w;
             var depthPitch = rowPitch * h;
             device.ImmediateContext.UpdateSubresource(new DataBox(rowPitch, depthPitch, stream), texture, mipLevel);
+            stream.Dispose();
         }
 
         public static void UpdateSubTexture<T>(Device device, Texture3D texture, int mipLevel, ResourceRegion region, IntPtr data, int count)
@@ -133,6 +134,7 @@ namespace Voxelize
             var depthPitch = rowPitch * (region.Bottom - region.Top);
 
             device.ImmediateContext.UpdateSubresource(new DataBox(rowPitch, depthPitch, stream), texture, mipLevel, region);
+            stream.Dispose();
         }
 
         public static void UpdateBuffer<T>(Device device, Buffer buffer, IntPtr data, int offset, int count)
@@ -151,6 +153,7 @@ namespace Voxelize
                                 offset * size + bytes, 1, 1);
 
             device.ImmediateContext.UpdateSubresource(new DataBox(rowPitch, depthPitch, stream), buffer, 0, region);
+            stream.Dispose();
 
         }
     }

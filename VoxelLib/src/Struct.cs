@@ -9,8 +9,9 @@ namespace VoxelLib
         public static T RawDeserialize<T>(Stream stream) where T : struct
         {
             var bytes = new byte[Marshal.SizeOf(typeof(T))];
-            if (stream.Read(bytes, 0, bytes.Length) != bytes.Length)
-                throw new EndOfStreamException();
+            for (int read = 0, count; read < bytes.Length; read += count)
+                if ((count = stream.Read(bytes, read, bytes.Length - read)) == 0)
+                    throw new EndOfStreamException();
             GCHandle handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
             try
             {

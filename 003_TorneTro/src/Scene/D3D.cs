@@ -133,6 +133,7 @@ namespace TorneTro.Scene
             slicePitch = rowPitch * elementHeight;
 
             device.ImmediateContext.UpdateSubresource(new DataBox(rowPitch, slicePitch, dataStream), texture, mipLevel);
+            dataStream.Dispose();
         }
 
         public static void UpdateSubTexture<T>(Device device, Texture3D texture, int mipLevel, ResourceRegion region, IntPtr data, int count)
@@ -149,6 +150,7 @@ namespace TorneTro.Scene
             slicePitch = rowPitch * (region.Bottom - region.Top);
 
             device.ImmediateContext.UpdateSubresource(new DataBox(rowPitch, slicePitch, dataStream), texture, mipLevel, region);
+            dataStream.Dispose();
         }
 
         public unsafe static void UpdateSubTexture(Device device, Texture3D texture, int mipLevel, ResourceRegion region, byte[] data, int count)
@@ -202,6 +204,7 @@ namespace TorneTro.Scene
             ResourceRegion r = new ResourceRegion(byteCount * (offset), 0, 0, byteCount * (offset) + count * byteCount, 1, 1);
 
             device.ImmediateContext.UpdateSubresource(new DataBox(1, 1, dataStream), buffer, 0, r);
+            dataStream.Dispose();
 
         }
 
@@ -222,6 +225,7 @@ namespace TorneTro.Scene
                 new ResourceRegion(byteCount * (offset), 0, 0, byteCount * (offset) + numBytes, 1, 1);
 
             device.ImmediateContext.UpdateSubresource(new DataBox(1, 1, dataStream), buffer, 0, r);
+            dataStream.Dispose();
 
         }
 
@@ -242,9 +246,9 @@ namespace TorneTro.Scene
 
         public static void ClearMipTexture(Device device, Texture3D texture, byte value)
         {
-            int numMipMaxX = (int)Math.Ceiling(Math.Log(texture.Description.Width, 2)) + 1;
-            int numMipMaxY = (int)Math.Ceiling(Math.Log(texture.Description.Height, 2)) + 1;
-            int numMipMaxZ = (int)Math.Ceiling(Math.Log(texture.Description.Depth, 2)) + 1;
+            int numMipMaxX = (int)Math.Floor(Math.Log(texture.Description.Width, 2)) + 1;
+            int numMipMaxY = (int)Math.Floor(Math.Log(texture.Description.Height, 2)) + 1;
+            int numMipMaxZ = (int)Math.Floor(Math.Log(texture.Description.Depth, 2)) + 1;
 
             int maxNumMips = Math.Max(numMipMaxX, Math.Max(numMipMaxY, numMipMaxZ));
 
@@ -268,9 +272,9 @@ namespace TorneTro.Scene
 
         public static void ClearMipTexture(Device device, Texture3D texture, ushort value)
         {
-            int numMipMaxX = (int)Math.Ceiling(Math.Log(texture.Description.Width, 2)) + 1;
-            int numMipMaxY = (int)Math.Ceiling(Math.Log(texture.Description.Height, 2)) + 1;
-            int numMipMaxZ = (int)Math.Ceiling(Math.Log(texture.Description.Depth, 2)) + 1;
+            int numMipMaxX = (int)Math.Floor(Math.Log(texture.Description.Width, 2)) + 1;
+            int numMipMaxY = (int)Math.Floor(Math.Log(texture.Description.Height, 2)) + 1;
+            int numMipMaxZ = (int)Math.Floor(Math.Log(texture.Description.Depth, 2)) + 1;
 
             int maxNumMips = Math.Max(numMipMaxX, Math.Max(numMipMaxY, numMipMaxZ));
 
