@@ -128,7 +128,7 @@ namespace Voxelize
                 m_systemResources["VolumeTextureView"] = new SlimDX.Direct3D11.UnorderedAccessView(m_renderDevice, m_systemResources["VolumeTexture"] as Texture3D);
 
                 // clear the volume
-                int numVoxels = 400*400*400;
+                int numVoxels = VolumeDim * VolumeDim * VolumeDim;
                 var data = new ushort[numVoxels];
                 unsafe
                 {
@@ -216,8 +216,8 @@ namespace Voxelize
             m_renderDevice.ImmediateContext.InputAssembler.SetVertexBuffers(0, m_vertexBufferBinding);
             m_renderDevice.ImmediateContext.InputAssembler.SetIndexBuffer(m_indexBuffer, SlimDX.DXGI.Format.R32_UInt, 0);
 
-            int techniqueCount = m_renderTechnique.Description.PassCount;
-            for (int p = 0; p < techniqueCount; p++)
+            int passCount = m_renderTechnique.Description.PassCount;
+            for (int p = 0; p < passCount; p++)
             {
                 m_renderPass.Apply(m_renderDevice.ImmediateContext);
                 m_renderDevice.ImmediateContext.DrawIndexed(m_scene.indices.Count, 0, 0);
