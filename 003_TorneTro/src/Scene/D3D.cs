@@ -56,9 +56,7 @@ namespace TorneTro.Scene
             BindFlags bindFlags = BindFlags.UnorderedAccess, CpuAccessFlags cpuAccessFlags = CpuAccessFlags.None,
             ResourceOptionFlags optionFlags = ResourceOptionFlags.StructuredBuffer, ResourceUsage resourceUsage = ResourceUsage.Default, int structureByteStride = -1)
         {
-            int byteCount;
-
-            byteCount = count * Marshal.SizeOf(typeof(T));
+            int byteCount = count * Marshal.SizeOf(typeof(T));
 
             BufferDescription bufferDescription = new BufferDescription()
             {
@@ -111,26 +109,19 @@ namespace TorneTro.Scene
 
         public static void UpdateTexture<T>(Device device, Texture3D texture, int mipLevel, IntPtr data, int count)
         {
-            int byteCount;
-            int elementWidth;
-            int elementHeight;
-            int slicePitch;
-            int rowPitch;
-            DataStream dataStream;
+            int elementSize = Marshal.SizeOf(typeof(T));
+            DataStream dataStream = new DataStream(count * elementSize, true, true);
 
-            byteCount = Marshal.SizeOf(typeof(T));
-            dataStream = new DataStream(count * byteCount, true, true);
-
-            dataStream.WriteRange(data, count * byteCount);
+            dataStream.WriteRange(data, count * elementSize);
             dataStream.Position = 0;
 
             int divisor = 1 << mipLevel;
 
-            elementWidth = texture.Description.Width / divisor;
-            elementHeight = texture.Description.Height / divisor;
+            int elementWidth = texture.Description.Width / divisor;
+            int elementHeight = texture.Description.Height / divisor;
 
-            rowPitch = byteCount * elementWidth;
-            slicePitch = rowPitch * elementHeight;
+            int rowPitch = elementSize * elementWidth;
+            int slicePitch = rowPitch * elementHeight;
 
             device.ImmediateContext.UpdateSubresource(new DataBox(rowPitch, slicePitch, dataStream), texture, mipLevel);
             dataStream.Dispose();
@@ -138,16 +129,12 @@ namespace TorneTro.Scene
 
         public static void UpdateSubTexture<T>(Device device, Texture3D texture, int mipLevel, ResourceRegion region, IntPtr data, int count)
         {
-            int byteCount;
-            int rowPitch, slicePitch;
-            DataStream dataStream;
-
-            byteCount = Marshal.SizeOf(typeof(T));
-            dataStream = new DataStream(count * byteCount, true, true);
-            dataStream.WriteRange(data, count * byteCount);
+            int elementSize = Marshal.SizeOf(typeof(T));
+            DataStream dataStream = new DataStream(count * elementSize, true, true);
+            dataStream.WriteRange(data, count * elementSize);
             dataStream.Position = 0;
-            rowPitch = byteCount * (region.Right - region.Left);
-            slicePitch = rowPitch * (region.Bottom - region.Top);
+            int rowPitch = elementSize * (region.Right - region.Left);
+            int slicePitch = rowPitch * (region.Bottom - region.Top);
 
             device.ImmediateContext.UpdateSubresource(new DataBox(rowPitch, slicePitch, dataStream), texture, mipLevel, region);
             dataStream.Dispose();
@@ -191,17 +178,14 @@ namespace TorneTro.Scene
 
         public static void UpdateBuffer<T>(Device device, Buffer buffer, IntPtr data, int offset, int count)
         {
-            int byteCount;
-            DataStream dataStream;
+            int elementSize = Marshal.SizeOf(typeof(T));
 
-            byteCount = Marshal.SizeOf(typeof(T));
-
-            dataStream = new DataStream(count * byteCount, true, true);
-            dataStream.WriteRange(data, count * byteCount);
+            DataStream dataStream = new DataStream(count * elementSize, true, true);
+            dataStream.WriteRange(data, count * elementSize);
             dataStream.Position = 0;
 
             //UpdateSubresource in Buffer are required to be passed using ResourceRegion
-            ResourceRegion r = new ResourceRegion(byteCount * (offset), 0, 0, byteCount * (offset) + count * byteCount, 1, 1);
+            ResourceRegion r = new ResourceRegion(elementSize * offset, 0, 0, elementSize * offset + count * elementSize, 1, 1);
 
             device.ImmediateContext.UpdateSubresource(new DataBox(1, 1, dataStream), buffer, 0, r);
             dataStream.Dispose();
@@ -210,19 +194,16 @@ namespace TorneTro.Scene
 
         public static void UpdateBuffer(Device device, Buffer buffer, int[] data, int offset, int count)
         {
-            int byteCount;
-            DataStream dataStream;
+            int elementSize = sizeof(int);
+            int numBytes = count * elementSize;
 
-            byteCount = sizeof(int);
-            int numBytes = count * byteCount;
-
-            dataStream = new DataStream(numBytes, true, true);
+            DataStream dataStream = new DataStream(numBytes, true, true);
             dataStream.WriteRange(data, 0, count);
             dataStream.Position = 0;
 
             //UpdateSubresource in Buffer are required to be passed using ResourceRegion
             ResourceRegion r =
-                new ResourceRegion(byteCount * (offset), 0, 0, byteCount * (offset) + numBytes, 1, 1);
+                new ResourceRegion(elementSize * offset, 0, 0, elementSize * offset + numBytes, 1, 1);
 
             device.ImmediateContext.UpdateSubresource(new DataBox(1, 1, dataStream), buffer, 0, r);
             dataStream.Dispose();
