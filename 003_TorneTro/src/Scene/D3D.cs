@@ -240,14 +240,14 @@ namespace TorneTro.Scene
                 int width = Math.Max(1, texture.Description.Width >> mipLevel);
                 int height = Math.Max(1, texture.Description.Height >> mipLevel);
                 int depth = Math.Max(1, texture.Description.Depth >> mipLevel);
-                int byteCount = width * height * depth;
-                byte[] data = new byte[byteCount];
-                for (int j = 0; j < byteCount; j++)
+                int voxelCount = width * height * depth;
+                byte[] data = new byte[voxelCount];
+                for (int j = 0; j < voxelCount; j++)
                 {
                     data[j] = value;
                 }
                 ResourceRegion region = new ResourceRegion(0, 0, 0, width, height, depth);
-                UpdateSubTexture(device, texture, mipLevel, region, data, byteCount);
+                UpdateSubTexture(device, texture, mipLevel, region, data, voxelCount);
             }
         }
 
@@ -266,14 +266,14 @@ namespace TorneTro.Scene
                 int width = Math.Max(1, texture.Description.Width >> mipLevel);
                 int height = Math.Max(1, texture.Description.Height >> mipLevel);
                 int depth = Math.Max(1, texture.Description.Depth >> mipLevel);
-                int byteCount = width * height * depth;
-                ushort[] data = new ushort[byteCount];
-                for (int j = 0; j < byteCount; j++)
+                int voxelCount = width * height * depth;
+                ushort[] data = new ushort[voxelCount];
+                for (int j = 0; j < voxelCount; j++)
                 {
                     data[j] = value;
                 }
                 ResourceRegion region = new ResourceRegion(0, 0, 0, width, height, depth);
-                UpdateSubTexture(device, texture, mipLevel, region, data, byteCount);
+                UpdateSubTexture(device, texture, mipLevel, region, data, voxelCount);
             }
         }
 
