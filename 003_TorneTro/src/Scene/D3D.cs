@@ -283,26 +283,22 @@ namespace TorneTro.Scene
             fixed (byte* dataPtr = brick.Data)
             {
                 int mipLevel = 0;
-                int bX = brickSizeWithBorder;
-                int beginX = bX * (int)freePos.x;
-                int beginY = bX * (int)freePos.y;
-                int beginZ = bX * (int)freePos.z;
+                int beginX = brickSizeWithBorder * (int)freePos.x;
+                int beginY = brickSizeWithBorder * (int)freePos.y;
+                int beginZ = brickSizeWithBorder * (int)freePos.z;
 
-                int sideSize = bX;
-
-                IntPtr dataIntPtr = (IntPtr)dataPtr;
                 int numElements = brick.Data.Length / 2;
 
                 ResourceRegion r = new ResourceRegion(
                     beginX, beginY, beginZ,
-                    beginX + sideSize, beginY + sideSize, beginZ + sideSize);
+                    beginX + brickSizeWithBorder, beginY + brickSizeWithBorder, beginZ + brickSizeWithBorder);
 
-                if (beginX + sideSize > texture.Description.Width ||
-                    beginY + sideSize > texture.Description.Height ||
-                    beginZ + sideSize > texture.Description.Depth)
+                if (beginX + brickSizeWithBorder > texture.Description.Width ||
+                    beginY + brickSizeWithBorder > texture.Description.Height ||
+                    beginZ + brickSizeWithBorder > texture.Description.Depth)
                     System.Diagnostics.Debugger.Break();
                 else
-                    UpdateSubTexture<ushort>(device, texture, mipLevel, r, dataIntPtr, numElements);
+                    UpdateSubTexture<ushort>(device, texture, mipLevel, r, (IntPtr)dataPtr, numElements);
             }
         }
 
